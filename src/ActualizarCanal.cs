@@ -99,9 +99,8 @@ namespace ServicioCanalesInteligentes {
 					int flagProcesaManual = 0;
 					string soloEntrevistado = "0";
 			
-					// This compares the raw setting, not the uppercased field, so only the exact
-					// text "TRUE" enables processing.
-					if (Parm.SOLTALIO_PROCESA_CANALES == "TRUE") 
+					// The field holds the setting uppercased, so "true" in any case enables processing.
+					if (SOLTALIO_PROCESA_CANALES == "TRUE") 
 					{
 						// Para calcular el tiempo de proceso de cada canal en el log.
 						DateTime Ahora = DateTime.Now;
@@ -478,7 +477,7 @@ namespace ServicioCanalesInteligentes {
 					myDb.Execute("update productos set procesar = 'P' where id_producto = " + gIdProducto);
 					txtError = System.DateTime.Now.ToString() + " El canal " + gNombreCanal + " (" + gIdProducto.ToString() + ") no pudo reprocesar las noticias históricas por que SQL 2005 no acepta la complejidad de la consulta. Por favor reducir la cantidad de palabras claves o dividirlo en dos o más canales.";
 					// enviar mail a soporte y por si acaso avisar al cliente tambien
-					SmtpMail.SmtpServer = "203.0.113.10";
+					SmtpMail.SmtpServer = Parm.SMTP_Server;
 					SmtpMail.Send("canales@servicio.example","soporte@servicio.example","Obnovia - Servicio Canales Inteligentes",txtError);
 					SmtpMail.Send("canales@servicio.example","soporte@pager.example","Obnovia - Servicio Canales Inteligentes",txtError);
 					SmtpMail.Send("canales@servicio.example","redaccion@cliente.example","Obnovia - Servicio Canales Inteligentes",txtError);

@@ -171,9 +171,9 @@ namespace ServicioCanalesInteligentes
                 // Unless the instance processes only its own id, a stored procedure first claims
                 // pending items for IdServer. The GetNoticias call then reads the rows claimed for
                 // that id. A failed claim is logged and the read still goes ahead.
+                conn.Open();
                 if (par.VDO3_ProcessOnlyMyID == false)
                 {
-                    conn.Open();
                     if (par.VDO3_Procesa_prioridad)
                     {
                         cmd = new SqlCommand("Canales_Inteligentes_Prioridad_4", conn);
@@ -610,10 +610,6 @@ namespace ServicioCanalesInteligentes
                                         }
                                     }
                                 }
-                                // strMatch_canales is cleared here, before the check below. That
-                                // check can therefore never see a non-empty value, so this insert
-                                // does not run.
-                                strMatch_canales = "";
                                 if ((strMatch_canales != "") && (par.VDO3_Insert_debug))
                                 {
                                     Query = "INSERT INTO debug_canales_inteligentes (id_noticia,id_taken,texto_noticia,Match_canales,Analisis_palabras) Values (" + (int)dr["id_noticia"] + "," + IdServer.ToString() + ",'" + TextoDebug + "','" + strMatch_canales + "','" + strAnalisisPalabrasDebug + "')";
@@ -750,8 +746,7 @@ namespace ServicioCanalesInteligentes
         /// <summary>
         /// The text is HTML-decoded and re-encoded according to VDO3_Platform. Then accented vowels
         /// are turned to plain lower case and soft hyphens are removed, so text and keywords
-        /// compare the same way. The "WIN2" result is then replaced, because that value is not
-        /// "WIN" and so also takes the else branch.
+        /// compare the same way.
         /// </summary>
         public string SacarAcentos(string s)
         {
@@ -767,7 +762,7 @@ namespace ServicioCanalesInteligentes
   
              }
 
-                if(VDO3_Platform == "WIN") {
+                else if(VDO3_Platform == "WIN") {
                     string String1;
                     String1 = HttpUtility.HtmlDecode(s);
                     bytes = System.Text.Encoding.GetEncoding(1252).GetBytes(String1);
