@@ -29,7 +29,8 @@ namespace ServicioCanalesInteligentes
         {
             Parameters par = new Parameters();
             SmtpMail.SmtpServer = par.SMTP_Server;
-            SmtpMail.Send(par.MAIL_From, par.MAIL_Soporte, Asunto, Texto);
+            // SMTP wants CRLF line ends, and a stack trace here ends its lines with LF alone.
+            SmtpMail.Send(par.MAIL_From, par.MAIL_Soporte, Asunto, Texto.Replace("\r\n", "\n").Replace("\n", "\r\n"));
         }
     }
 }
