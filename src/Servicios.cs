@@ -5,19 +5,21 @@ using System.Threading;
 namespace ServicioCanalesInteligentes
 {
     /// <summary>
-    /// Hosts one worker: a thread runs it again and again with a pause of
-    /// Segundos_Entre_Pasadas between runs, and the service stops after a run that ends with
-    /// errors.
+    /// Hosts one worker (ActualizarCanal or ActualizarNoticias): a thread runs it again and again
+    /// with a pause of Segundos_Entre_Pasadas between runs, writes the counters of each run to the
+    /// worker's log, and stops the service after a run that ends with errors.
     /// </summary>
     public abstract class ServicioCanales : ServiceBase
     {
+        private dynamic Trabajador;
         private Thread Hilo;
         private ManualResetEvent Parar = new ManualResetEvent(false);
 
-        /// <summary>
-        /// Runs the worker once, writes its counters to the log and returns its Errores.
-        /// </summary>
-        protected abstract int Pasada();
+        protected ServicioCanales(string Nombre, object Trabajador)
+        {
+            ServiceName = Nombre;
+            this.Trabajador = Trabajador;
+        }
 
         protected override void OnStart(string[] args)
         {
@@ -37,7 +39,9 @@ namespace ServicioCanalesInteligentes
             Parameters par = new Parameters();
             do
             {
-                if (Pasada() > 0)
+                Trabajador.Start();
+                Trabajador.AddInfo("PASADA - Procesadas = " + Trabajador.Procesadas + " Agregadas_Sin_Editar = " + Trabajador.Agregadas_Sin_Editar + " Agregadas_Editar = " + Trabajador.Agregadas_Editar + " Agregadas_Editadas_Autorizadas = " + Trabajador.Agregadas_Editadas_Autorizadas + " Pendientes_de_Editar = " + Trabajador.Pendientes_de_Editar + " Editada_Descartada = " + Trabajador.Editada_Descartada + " Errores = " + Trabajador.Errores);
+                if (Trabajador.Errores > 0)
                 {
                     Stop();
                     return;
@@ -49,36 +53,18 @@ namespace ServicioCanalesInteligentes
     public class ObnoviaCanales : ServicioCanales
     {
         public static string LogFilePath = new Parameters().ObnoviaCanales_LogFile;
-        private ActualizarCanal Canal = new ActualizarCanal();
 
-        public ObnoviaCanales()
+        public ObnoviaCanales() : base("ObnoviaCanales", new ActualizarCanal())
         {
-            ServiceName = "ObnoviaCanales";
-        }
-
-        protected override int Pasada()
-        {
-            Canal.Start();
-            Canal.AddInfo("PASADA - Procesadas = " + Canal.Procesadas + " Agregadas_Sin_Editar = " + Canal.Agregadas_Sin_Editar + " Agregadas_Editar = " + Canal.Agregadas_Editar + " Agregadas_Editadas_Autorizadas = " + Canal.Agregadas_Editadas_Autorizadas + " Pendientes_de_Editar = " + Canal.Pendientes_de_Editar + " Editada_Descartada = " + Canal.Editada_Descartada + " Errores = " + Canal.Errores);
-            return Canal.Errores;
         }
     }
 
     public class CalbeMex : ServicioCanales
     {
         public static string LogFilePath = new Parameters().CalbeMex_LogFile;
-        private ActualizarNoticias Noticias = new ActualizarNoticias();
 
-        public CalbeMex()
+        public CalbeMex() : base("CalbeMex", new ActualizarNoticias())
         {
-            ServiceName = "CalbeMex";
-        }
-
-        protected override int Pasada()
-        {
-            Noticias.Start();
-            Noticias.AddInfo("PASADA - Procesadas = " + Noticias.Procesadas + " Agregadas_Sin_Editar = " + Noticias.Agregadas_Sin_Editar + " Agregadas_Editar = " + Noticias.Agregadas_Editar + " Agregadas_Editadas_Autorizadas = " + Noticias.Agregadas_Editadas_Autorizadas + " Pendientes_de_Editar = " + Noticias.Pendientes_de_Editar + " Editada_Descartada = " + Noticias.Editada_Descartada + " Errores = " + Noticias.Errores);
-            return Noticias.Errores;
         }
     }
 
