@@ -117,7 +117,9 @@ namespace ServicioCanalesInteligentes {
 							Excluyentes = Excluyentes.Trim(";".ToCharArray());
 							Excluyentes = Excluyentes.Trim();
 							// Exclusions are separated by ';' and each becomes a quoted phrase.
-							// For example "a;b" becomes ("a") OR ("b").
+							// For example "a;b" becomes ("a") OR ("b"). Empty entries are dropped,
+							// as an empty phrase is not valid full-text syntax.
+							Excluyentes = System.Text.RegularExpressions.Regex.Replace(Excluyentes, @";\s*(?=;)", "");
 							Excluyentes = "(\"" + Excluyentes.Replace(";", "\") OR (\"") + "\")";
 						}
 
@@ -486,10 +488,11 @@ namespace ServicioCanalesInteligentes {
 				}
 
 				AddInfo(ex.Message + ex.StackTrace);
-				// Either reader may be null or already closed at this point, so errors from
+				// Any reader may be null or already closed at this point, so errors from
 				// closing are ignored.
 				try { myR.Close(); } catch { };
 				try { myR2.Close(); } catch { };
+				try { myR4.Close(); } catch { };
 
 				if (Errores > 0) {
 					NotifyException cNotify = new NotifyException();
@@ -562,9 +565,10 @@ namespace ServicioCanalesInteligentes {
 					// Agregado para arreglar problemas de error 203 en SQL 2005
 					int numero_arreglo = ListaCont / 25;
 					// Group 25 goes to index Ceiling(25/25)-1 = 0, and group 26 goes to index 1.
-					// The first group of each block (ListaCont % 25 == 1) gets no leading OR.
+					// The first group written to a block gets no leading OR, even when the entries
+					// before it in the block were skipped.
 					double numero_arreglo_exacto = Math.Ceiling(Convert.ToDouble(ListaCont) / 25) - 1;
-					if (ListaCont % 25 == 1) {
+					if (SQL2005ORSyntax[Convert.ToInt32(numero_arreglo_exacto)] == "") {
 						separador = "";
 					} else {
 						separador = " OR ";

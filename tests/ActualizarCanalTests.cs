@@ -75,6 +75,20 @@ namespace ServicioCanalesInteligentes.Tests
             Assert.Equal(2, Canal5.Agregadas_Editar);
         }
 
+        // Mended: a block whose first entry was skipped began with OR, and an empty negative
+        // entry became an empty phrase; both searches failed.
+        [Fact]
+        public void SkipsShortAndEmptyEntries()
+        {
+            Canal(5, "x;plan", "escandalo;;crisis");
+            Noticia(1, "El plan");
+            Noticia(2, "El plan en crisis");
+
+            new ActualizarCanal().Start();
+
+            Assert.Equal("1", Ids("select id_noticia from noticias_productos"));
+        }
+
         [Fact]
         public void MailsTheAlertsForASearchTooComplex()
         {
