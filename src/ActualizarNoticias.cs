@@ -212,6 +212,7 @@ namespace ServicioCanalesInteligentes
                 catch (Exception e)
                 {
                     this.AddInfo(e.Message + e.StackTrace);
+                    throw;
                 }
 
                 // The order flips after each batch, so the next claim uses the opposite of ASC and
@@ -466,12 +467,12 @@ namespace ServicioCanalesInteligentes
                                         string[] ArrayNegativas;
                                         // Each entry after the ";" split is compiled as a regular
                                         // expression in ContienePalabra, so regex metacharacters
-                                        // keep their meaning. An empty entry matches any text,
-                                        // which would exclude every item.
+                                        // keep their meaning. Empty entries are skipped, as an
+                                        // empty pattern would match any text.
                                         ArrayNegativas = Can.ListaCanales[c].PalabrasNegativas.Split(";".ToCharArray());
                                         for (int ii = 0; ii < ArrayNegativas.Length; ii++)
                                         {
-                                            if (ContienePalabra(Texto, ArrayNegativas[ii].ToString(), Can.ListaCanales[c].id_producto.ToString(), (int)dr["id_noticia"], Can.ListaCanales[c].IS_ignore_case))
+                                            if (ArrayNegativas[ii].Trim() != "" && ContienePalabra(Texto, ArrayNegativas[ii].ToString(), Can.ListaCanales[c].id_producto.ToString(), (int)dr["id_noticia"], Can.ListaCanales[c].IS_ignore_case))
                                             {
                                                 this.AddInfo("Noticia = " + (int)dr["id_noticia"] + " -- Contiene palabras negativas para el canal = " + Can.ListaCanales[c].id_producto.ToString());
                                                 Ignorar = true;
@@ -658,8 +659,6 @@ namespace ServicioCanalesInteligentes
                 }
                 finally
                 {
-                    // If ExecuteReader failed, dr is null and this throws. The outer catch then
-                    // handles it.
                     dr.Close();
                 }
 
@@ -698,12 +697,17 @@ namespace ServicioCanalesInteligentes
                         this.AddInfo(" 6 Falla en CalbeMex. Shutdown del servicio en progreso." + e2.Message + e2.StackTrace);
                     }
             }
+            finally
+            {
+                conn.Close();
+            }
         }
 
         /// <summary>
-        /// One log row is written per item. The dates are put in as literals in the local format,
-        /// and the counters carry the totals so far in this batch. An insert error is ignored, but
-        /// a failure to open the connection is not caught here.
+        /// One log row is written per item. The dates and seconds are put in as literals in a
+        /// format that does not depend on the local culture, and the counters carry the totals so
+        /// far in this batch. An insert error is ignored, but a failure to open the connection is
+        /// not caught here.
         /// </summary>
         public void dbInsertaLog()
         {
@@ -712,8 +716,8 @@ namespace ServicioCanalesInteligentes
             Q += "cant_Globales, cant_Ores, error) ";
             Q += "VALUES (" + idNoticiaProcesada + ",";
             Q += IdServer + ",'";
-            Q += FechaInicioProcesamiento + "','";
-            Q += dtNoticiaLastChange + "',";
+            Q += FechaInicioProcesamiento.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture) + "','";
+            Q += dtNoticiaLastChange.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture) + "',";
             Q += CanalesGAnteriores + ",";
             Q += CanalesIAnteriores + ",";
             Q += Agregadas_Sin_Editar + ",";
@@ -721,8 +725,8 @@ namespace ServicioCanalesInteligentes
             Q += Agregadas_Editadas_Autorizadas + ",";
             Q += Editada_Descartada + ",";
             Q += Pendientes_de_Editar + ",";
-            Q += TiempoProcesamiento.TotalSeconds + ",";
-            Q += TiempoLastChange.TotalSeconds + ",";
+            Q += TiempoProcesamiento.TotalSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",";
+            Q += TiempoLastChange.TotalSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",";
             Q += qtyGlobales + ",";
             Q += qtyOres + ",";
             Q += Errores + ")";

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Xunit;
 
 namespace ServicioCanalesInteligentes.Tests
@@ -116,6 +117,48 @@ namespace ServicioCanalesInteligentes.Tests
 
             Assert.Equal("1", Ids("select id_noticia from noticias_productos where tipo_canal = 'I'"));
             Assert.Equal("2 ", Ids("select id_noticia, id_taken from noticias_procesar"));
+        }
+
+        // Mended: an empty entry among the negative words excluded every item.
+        [Fact]
+        public void SkipsEmptyNegativeWords()
+        {
+            Canal(5, "plan", "escandalo;;crisis");
+            Noticia(1, "El plan");
+            Noticia(2, "El plan en crisis");
+            EnCola(1);
+            EnCola(2);
+
+            new ActualizarNoticias().Start();
+
+            Assert.Equal("1", Ids("select id_noticia from noticias_productos where tipo_canal = 'I'"));
+        }
+
+        // Mended: the log row took its dates and seconds in the local culture's format.
+        [Fact]
+        public void WritesTheLogInAnyCulture()
+        {
+            Noticia(1, "El plan");
+            EnCola(1);
+            CultureInfo Cultura = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("es-AR");
+            try { new ActualizarNoticias().Start(); }
+            finally { CultureInfo.CurrentCulture = Cultura; }
+
+            Assert.Equal("1", Ids("select id_noticia from log_canales_inteligentes"));
+        }
+
+        // Mended: the connection of each batch was never closed, so the pool ran dry.
+        [Fact]
+        public void ClosesTheConnectionOfEachBatch()
+        {
+            string Dsn = new Parameters().DSN;
+            Setting("DSN", Dsn + ";Max Pool Size=2;Connect Timeout=1");
+            ActualizarNoticias Noticias = new ActualizarNoticias();
+            try { for (int i = 0; i < 3; i++) Noticias.Start(); }
+            finally { Setting("DSN", Dsn); }
+
+            Assert.Equal(0, Noticias.Errores);
         }
 
         // Mended: the WIN2 result was overwritten by the last branch.
