@@ -72,8 +72,8 @@ namespace ServicioCanalesInteligentes
                     c.IS_solo_entrevistado = dr["solo_entrevistado"].ToString() != "0";
                     c.IS_ignore_case = dr["ignore_case"].ToString() == "1";
 
-                    // Trimmed as ActualizarCanal trims them; null where there is none, since an
-                    // empty entry would exclude every item.
+                    // Trimmed as ActualizarCanal trims them; null where there is none, which
+                    // ActualizarNoticias reads as no negative words.
                     c.PalabrasNegativas = dr["palabras_negativas"].ToString().Trim().Trim(';').Trim();
                     if (c.PalabrasNegativas == "") c.PalabrasNegativas = null;
 
