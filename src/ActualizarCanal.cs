@@ -58,7 +58,7 @@ namespace ServicioCanalesInteligentes {
 		public void Start()
 		{
 			Parameters Parm = new Parameters();
-			SqlDataReader myR = null, myR2 = null, myR3 = null, myR4 = null;
+			SqlDataReader myR = null, myR2 = null, myR4 = null;
 			DBControl myDb = new DBControl(Parm.DSN);
 			IdServer = Parm.SOLTALIO_Instance;
 			SOLTALIO_PROCESA_CANALES = Parm.SOLTALIO_PROCESA_CANALES.ToUpper();
@@ -86,7 +86,6 @@ namespace ServicioCanalesInteligentes {
 					string Incluyentes = "";
 					string Excluyentes = "";
 					int CampoEditable  = 0;
-					int Editor         = 0;
 					int MaximoDias     = 0;
 					int MaximoNoticias = 0;
 					string ListaProgramas = "";
@@ -145,11 +144,11 @@ namespace ServicioCanalesInteligentes {
 							// Para no mostrar las autónomas sobre noticias editables asignadas
 							myR4 = myDb.Query("select count(*) as cant from noticias_editables INNER JOIN noticias ON noticias_editables.id_noticia = noticias.id_noticia where noticias_editables.id_producto = " + IdProducto + " and noticias.fecha_hora > getdate()-" + Parm.SOLTALIO_MAX_DIAS.ToString());
 							
-							int cantidad_editables_capturadas2 = 0;
+							int cantidad_editables_capturadas = 0;
 							while (myR4.Read()) {
 								// The count sizes the array filled by the next query, so both
 								// queries must keep the same join and date condition.
-								cantidad_editables_capturadas2 = (int)myR4["cant"];
+								cantidad_editables_capturadas = (int)myR4["cant"];
 							}
 							myR4.Close();
 							
@@ -157,14 +156,14 @@ namespace ServicioCanalesInteligentes {
 							
 							// Each row holds id_noticia, id_producto and the asignada state. The
 							// state is looked up later for every search hit.
-							string[,] noticias_editables_capturadas = new string[cantidad_editables_capturadas2, 3];
+							string[,] noticias_editables_capturadas = new string[cantidad_editables_capturadas, 3];
 
-							int counter_noticias2 = 0;
+							int counter_noticias = 0;
 							while (myR4.Read()) {
-								noticias_editables_capturadas[counter_noticias2,0] = myR4["id_noticia"].ToString();
-								noticias_editables_capturadas[counter_noticias2,1] = myR4["id_producto"].ToString();
-								noticias_editables_capturadas[counter_noticias2,2] = myR4["asignada"].ToString();
-								counter_noticias2++;
+								noticias_editables_capturadas[counter_noticias,0] = myR4["id_noticia"].ToString();
+								noticias_editables_capturadas[counter_noticias,1] = myR4["id_producto"].ToString();
+								noticias_editables_capturadas[counter_noticias,2] = myR4["asignada"].ToString();
+								counter_noticias++;
 							}
 							myR4.Close();
 							// Fin mostrar las autónomas que no están asignadas
@@ -205,14 +204,14 @@ namespace ServicioCanalesInteligentes {
 							myR2 = myDb.Query("select id_noticia from noticias_productos where tipo_canal = 'I' and fecha_hora > getdate() - 90 and id_producto =" + IdProducto);
 							string id_noticia = "";
 							AddInfo("CANAL " + (int)myR["id_producto"] + " -- START delete noticias_productos");
-							int nCanti2 = 0;
+							int nCanti = 0;
 							while (myR2.Read()) {
 								id_noticia = myR2["id_noticia"].ToString();
-								nCanti2++;
+								nCanti++;
 								myDb.Execute("delete noticias_productos where tipo_canal = 'I' and id_producto =" + IdProducto + " and id_noticia = " + id_noticia);
 							}
 							myR2.Close();
-							AddInfo("CANAL " + (int)myR["id_producto"] + " -- END   delete noticias_productos Cantidad = " + nCanti2.ToString() );
+							AddInfo("CANAL " + (int)myR["id_producto"] + " -- END   delete noticias_productos Cantidad = " + nCanti.ToString() );
 
 							// SQL 2005
 							/////////////////////////////////////////////////////////////////////
@@ -278,9 +277,9 @@ namespace ServicioCanalesInteligentes {
 									
 									// Si el campo SoloEntrevistado = 0
 									if (soloEntrevistado == "0") {
-										SQLx = SQLx + " and CONTAINS (noticias.*, '" + SQL2005ORSyntax[arreglo].ToString().Replace("'", "''") + "') ";
+										SQLx = SQLx + " and CONTAINS (noticias.*, '" + SQL2005ORSyntax[arreglo].Replace("'", "''") + "') ";
 									} else {
-										SQLx = SQLx + " and CONTAINS (noticias.entrevistado, '" + SQL2005ORSyntax[arreglo].ToString().Replace("'", "''") + "') ";
+										SQLx = SQLx + " and CONTAINS (noticias.entrevistado, '" + SQL2005ORSyntax[arreglo].Replace("'", "''") + "') ";
 									}
 								}
 								if (Excluyentes != "")
@@ -350,7 +349,7 @@ namespace ServicioCanalesInteligentes {
 							AddInfo("END BUSQUEDA FULLTEXT ");
 							AddInfo("CANAL " + (int)myR["id_producto"] + " -- START select noticias para todo el canal");
 							
-							string esta2noticia = "";
+							string estadoEditable = "";
 							int counter = 1;
 							
 							// Recorre todas las noticias del canal
@@ -363,17 +362,17 @@ namespace ServicioCanalesInteligentes {
 									//////////////////////////////////////////////////////////////////////////
 									// Verifica si la noticia ya fue capturada antes para editar (S Si fue capturada pendiente de editar, E Editada Autorizada, D Editada No autorizada)
 									////////////////////////
-									esta2noticia = "";
+									estadoEditable = "";
 									DateTime Fecha_Noticia;
 									// If an id appears more than once, the last matching state
 									// wins.
 									for (int x = 0; x < noticias_editables_capturadas.GetLength(0); x++) {
 										if (noticias_editables_capturadas[x,0] == myR2["id_noticia"].ToString()) {
-											esta2noticia = noticias_editables_capturadas[x,2];
+											estadoEditable = noticias_editables_capturadas[x,2];
 										}
 									}
 									// Si es un Canal Editable -- Noticia no esta editada -- No esta asignada como editada
-									if (CampoEditable > 0 && esta2noticia == "")  {
+									if (CampoEditable > 0 && estadoEditable == "")  {
 										Fecha_Noticia	 =  Convert.ToDateTime(myR2["fecha_hora"]);
 										AddInfo("CANAL EDITABLE " + (int)myR["id_producto"] + " --- START insert NOTICIA A EDITAR = " + (int)myR2["id_noticia"] + " into noticias_editables");
 										SQL = "insert into noticias_editables (id_noticia,id_producto,asignada,fecha_hora) "
@@ -388,9 +387,9 @@ namespace ServicioCanalesInteligentes {
                                         }
                                         catch ( Exception ex ) 
                                         {
-                                            AddInfo("Error de inserción para " + SQL + " MENSAJE = " + ex.Message.ToString() );
+                                            AddInfo("Error de inserción para " + SQL + " MENSAJE = " + ex.Message );
                                         }
-									} else if (CampoEditable > 0 && esta2noticia == "E") {
+									} else if (CampoEditable > 0 && estadoEditable == "E") {
 										// Si es editable 
 										// Noticia esta editada
 										// Noticia asignada como editada EDITADA
@@ -406,7 +405,7 @@ namespace ServicioCanalesInteligentes {
                                         }
                                         catch ( Exception ex ) 
                                         {
-                                            AddInfo("Error de inserción para " + SQL + " MENSAJE = " + ex.Message.ToString() );
+                                            AddInfo("Error de inserción para " + SQL + " MENSAJE = " + ex.Message );
                                         }
 
 									} else if (CampoEditable <= 0) {
@@ -421,13 +420,13 @@ namespace ServicioCanalesInteligentes {
                                         }
                                         catch ( Exception ex ) 
                                         {
-                                            AddInfo("Error de inserción para " + SQL + " MENSAJE = " + ex.Message.ToString() );
+                                            AddInfo("Error de inserción para " + SQL + " MENSAJE = " + ex.Message );
                                         }
-									} else if (esta2noticia == "S") {
-										AddInfo("CANAL " + (int)myR["id_producto"] + " --- NOTICIA PENDIENTE DE EDITAR = " + (int)myR2["id_noticia"] + " ESTADO = " + esta2noticia);
+									} else if (estadoEditable == "S") {
+										AddInfo("CANAL " + (int)myR["id_producto"] + " --- NOTICIA PENDIENTE DE EDITAR = " + (int)myR2["id_noticia"] + " ESTADO = " + estadoEditable);
 										Pendientes_de_Editar ++;
-									} else if (esta2noticia == "D") {
-										AddInfo("CANAL " + (int)myR["id_producto"] + " --- NOTICIA EDITADA Y DESCARTADA = " + (int)myR2["id_noticia"] + " ESTADO = " + esta2noticia);
+									} else if (estadoEditable == "D") {
+										AddInfo("CANAL " + (int)myR["id_producto"] + " --- NOTICIA EDITADA Y DESCARTADA = " + (int)myR2["id_noticia"] + " ESTADO = " + estadoEditable);
 										Editada_Descartada ++;
 									}
 									
@@ -468,7 +467,7 @@ namespace ServicioCanalesInteligentes {
 			catch (Exception ex) 
 			{
 				Errores ++;
-				string error = ex.Message.ToString();
+				string error = ex.Message;
 
 				// Problemas conocidos Obnovia Canales
 				if (error.IndexOf("Too many full-text columns or the full-text query is too complex to be executed") >= 0) 
@@ -542,43 +541,41 @@ namespace ServicioCanalesInteligentes {
 				// Entries of one character or less are skipped, but ListaCont still counts them,
 				// so block boundaries follow positions in the list.
 				if (list_expl[d].Length > 1) {
-					string list_expl2 = list_expl[d].Trim();
-					list_expl2 = list_expl2.Trim(",".ToCharArray());
-					list_expl2 = list_expl2.Trim();
-					string[] oList = list_expl2.Split(",".ToCharArray());
-						for (int l = 0; l < oList.Length; l++){
+					string grupo = list_expl[d].Trim();
+					grupo = grupo.Trim(",".ToCharArray());
+					grupo = grupo.Trim();
+					string[] oList = grupo.Split(",".ToCharArray());
+					for (int l = 0; l < oList.Length; l++){
 						OrCont = OrCont + 1;
-            // For example, "a,b,c" becomes ("a" NEAR "b" NEAR "c").
-            if (OrCont < oList.Length ){
+						// For example, "a,b,c" becomes ("a" NEAR "b" NEAR "c").
+						if (OrCont < oList.Length ){
 							SQLOR = SQLOR + "\"" + oList[l] + "\" NEAR ";
 						}else {
 							SQLOR = SQLOR + "\"" + oList[l] + "\")";
 						}
-				}
-				oListado = oListado + SQLOR;
-								
-				// ListaCont never exceeds the list length here, so every group is followed by " OR
-				// " in oListado.
-				if (ListaCont <= list_expl.Length) {
-					oListado = oListado + " OR ";
-									
-					// Agregado para arreglar problemas de error 203 en SQL 2005
-					int numero_arreglo = ListaCont / 25;
-					// Group 25 goes to index Ceiling(25/25)-1 = 0, and group 26 goes to index 1.
-					// The first group written to a block gets no leading OR, even when the entries
-					// before it in the block were skipped.
-					double numero_arreglo_exacto = Math.Ceiling(Convert.ToDouble(ListaCont) / 25) - 1;
-					if (SQL2005ORSyntax[Convert.ToInt32(numero_arreglo_exacto)] == "") {
-						separador = "";
-					} else {
-						separador = " OR ";
 					}
+					oListado = oListado + SQLOR;
 
-					// Tomo el valor del arreglo sin el decimal
-					numero_arreglo = Convert.ToInt32(numero_arreglo_exacto);
-					SQL2005ORSyntax[numero_arreglo] =  SQL2005ORSyntax[numero_arreglo].ToString().Trim() + separador + SQLOR;
+					// ListaCont never exceeds the list length here, so every group is followed by " OR
+					// " in oListado.
+					if (ListaCont <= list_expl.Length) {
+						oListado = oListado + " OR ";
+
+						// Agregado para arreglar problemas de error 203 en SQL 2005
+						// Group 25 goes to index Ceiling(25/25)-1 = 0, and group 26 goes to index 1.
+						double numero_arreglo_exacto = Math.Ceiling(Convert.ToDouble(ListaCont) / 25) - 1;
+						// Tomo el valor del arreglo sin el decimal
+						int numero_arreglo = Convert.ToInt32(numero_arreglo_exacto);
+						// The first group written to a block gets no leading OR, even when the entries
+						// before it in the block were skipped.
+						if (SQL2005ORSyntax[numero_arreglo] == "") {
+							separador = "";
+						} else {
+							separador = " OR ";
+						}
+						SQL2005ORSyntax[numero_arreglo] =  SQL2005ORSyntax[numero_arreglo].Trim() + separador + SQLOR;
+					}
 				}
-			}
 			}
 
 			return oListado;
@@ -610,12 +607,12 @@ namespace ServicioCanalesInteligentes {
 		/// </summary>
 		private string ListaConComillas(string SinComillas) 
 		{
-			string[] LexLista2 = SinComillas.Split(",".ToCharArray());
+			string[] Partes = SinComillas.Split(",".ToCharArray());
 			string ConComillas = "";
-			for (int i = 0; i < LexLista2.Length; i++) 
+			for (int i = 0; i < Partes.Length; i++) 
 			{
-				ConComillas = ConComillas + "'" + LexLista2[i].Replace("'", "''") + "'";
-				if (i != LexLista2.Length -1) 
+				ConComillas = ConComillas + "'" + Partes[i].Replace("'", "''") + "'";
+				if (i != Partes.Length -1) 
 				{
 					ConComillas = ConComillas + ",";
 				}
