@@ -77,8 +77,6 @@ namespace ServicioCanalesInteligentes
         {
             Parameters par = new Parameters();
 
-            DateTime xIni;
-            DateTime xFin;
             DateTime dt = DateTime.Now;
             TimeSpan ts = dt - lastReloadDefinitions;
             Double mins = ts.TotalMinutes;
@@ -92,9 +90,7 @@ namespace ServicioCanalesInteligentes
             {
                 try
                 {
-                    xIni = DateTime.Now;
                     Can = new Canales(0);
-                    xFin = DateTime.Now;
                     CanalesModificados = false;
                     lastReloadDefinitions = DateTime.Now;
 
@@ -323,20 +319,17 @@ namespace ServicioCanalesInteligentes
                                 Query = "select id_producto from noticias_productos where tipo_canal is null and id_noticia=" + (int)dr["id_noticia"];
                                 drCG = dbAux.Query(Query);
                                 int gi = 0;
-                                int IDP = 0;
                                 try
                                 {
                                     while (drCG.Read())
                                     {
-                                        IDP = (int)drCG["id_producto"];
-
                                         // Ids are stored wrapped as ",id," to suit the IndexOf
                                         // test used for Productos. The array holds
                                         // par.VDO3_CANALES_GLOBALES slots, so a further global
                                         // channel throws. The catch below then sends an error
                                         // mail, and the matching continues with the ids read so
                                         // far.
-                                        gIDProductos[gi++] = ("," + ((int)drCG["id_producto"]).ToString() + ",").ToString();
+                                        gIDProductos[gi++] = "," + ((int)drCG["id_producto"]).ToString() + ",";
                                     }
                                 }
                                 catch (Exception e)
@@ -356,44 +349,44 @@ namespace ServicioCanalesInteligentes
                                 this.AddInfo("NOTICIA " + (int)dr["id_noticia"] + " -- END   select noticias_productos canales globales");
 
 
-                                DateTime Xi3 = System.DateTime.Now;
+                                DateTime dtInicioAnalisis = System.DateTime.Now;
 
                                 this.AddInfo("NOTICIA " + (int)dr["id_noticia"] + " -- START analizando noticia");
 
                                 string Temas = "";
                                 string Programas = "";
                                 string Paises = "AR";
-                                string Productos = "";
+                                string Medios = "";
                                 string TipoDeMedios = "";
 
                                 if (dr["id_tema"].ToString() != "") Temas = "," + ((int)dr["id_tema"]).ToString() + ",";
                                 if (dr["id_programa"].ToString() != "") Programas = "," + ((int)dr["id_programa"]).ToString() + ",";
-                                if (dr["id_medio"].ToString() != "") Productos = "," + ((int)dr["id_medio"]).ToString() + ",";
+                                if (dr["id_medio"].ToString() != "") Medios = "," + ((int)dr["id_medio"]).ToString() + ",";
                                 if (dr["tipo_medio"].ToString() != "")TipoDeMedios =  "," + dr["tipo_medio"].ToString() + ",";
                                 if (dr["country_code"].ToString() != "") Paises = dr["country_code"].ToString();
 
                                 dr2 = dbAux.Query("select count(*) as cant from noticias_editables INNER JOIN noticias ON noticias_editables.id_noticia = noticias.id_noticia where noticias_editables.id_noticia = " + (int)dr["id_noticia"] + " and noticias.fecha_hora > getdate()-" + par.VDO3_MAX_DIAS.ToString());
-                                int iii = 0;
+                                int cantEditables = 0;
                                 while (dr2.Read())
                                 {
-                                    iii = (int)dr2["cant"];
+                                    cantEditables = (int)dr2["cant"];
                                 }
 
                                 dr2.Close();
                                 dr2 = dbAux.Query("select * from noticias_editables INNER JOIN noticias ON noticias_editables.id_noticia = noticias.id_noticia where noticias_editables.id_noticia = " + (int)dr["id_noticia"] + " and noticias.fecha_hora > getdate()-" + par.VDO3_MAX_DIAS.ToString());
 
-                                // The count query and the select use the same filter, so iii sizes
-                                // the array for the rows read next. If a row is added between the
-                                // two queries, the fill loop overruns the array.
-                                string[,] EditablesArray = new string[iii, 3];
+                                // The count query and the select use the same filter, so cantEditables
+                                // sizes the array for the rows read next. If a row is added between
+                                // the two queries, the fill loop overruns the array.
+                                string[,] EditablesArray = new string[cantEditables, 3];
 
-                                iii = 0;
+                                cantEditables = 0;
                                 while (dr2.Read())
                                 {
-                                    EditablesArray[iii, 0] = dr2["id_noticia"].ToString();
-                                    EditablesArray[iii, 1] = dr2["id_producto"].ToString();
-                                    EditablesArray[iii, 2] = dr2["asignada"].ToString();
-                                    iii++;
+                                    EditablesArray[cantEditables, 0] = dr2["id_noticia"].ToString();
+                                    EditablesArray[cantEditables, 1] = dr2["id_producto"].ToString();
+                                    EditablesArray[cantEditables, 2] = dr2["asignada"].ToString();
+                                    cantEditables++;
                                 }
                                 dr2.Close();
 
@@ -410,7 +403,7 @@ namespace ServicioCanalesInteligentes
                                     // Country is compared as a whole string, not as a list. Paises
                                     // falls back to "AR" when the item has no country_code.
                                     if ((Can.ListaCanales[c].Pais != "" && Can.ListaCanales[c].Pais != "T") && Can.ListaCanales[c].Pais != Paises) continue;
-                                    if ((Can.ListaCanales[c].Medios != "" && Can.ListaCanales[c].Medios != "T") && ((" ," + Can.ListaCanales[c].Medios.Trim() + ",").IndexOf(Productos) <= 0)) continue;
+                                    if ((Can.ListaCanales[c].Medios != "" && Can.ListaCanales[c].Medios != "T") && ((" ," + Can.ListaCanales[c].Medios.Trim() + ",").IndexOf(Medios) <= 0)) continue;
                                     // Unlike the other filters, "T" is not a wildcard here; only
                                     // an empty TiposDeMedios list skips this check.
                                     if ((Can.ListaCanales[c].TiposDeMedios != "") && ((" ," + Can.ListaCanales[c].TiposDeMedios.Trim() + ",").IndexOf(TipoDeMedios) <= 0)) continue;
@@ -451,11 +444,11 @@ namespace ServicioCanalesInteligentes
                                     // The last editables row for this channel wins. An empty
                                     // estadoEditable means the item was never queued for editing
                                     // on this channel.
-                                    for (int xxx = 0; xxx < EditablesArray.GetLength(0); xxx++)
+                                    for (int x = 0; x < EditablesArray.GetLength(0); x++)
                                     {
-                                        if (EditablesArray[xxx, 1] == Can.ListaCanales[c].id_producto.ToString())
+                                        if (EditablesArray[x, 1] == Can.ListaCanales[c].id_producto.ToString())
                                         {
-                                            estadoEditable = EditablesArray[xxx, 2];
+                                            estadoEditable = EditablesArray[x, 2];
                                         }
                                     }
 
@@ -472,7 +465,7 @@ namespace ServicioCanalesInteligentes
                                         ArrayNegativas = Can.ListaCanales[c].PalabrasNegativas.Split(";".ToCharArray());
                                         for (int ii = 0; ii < ArrayNegativas.Length; ii++)
                                         {
-                                            if (ArrayNegativas[ii].Trim() != "" && ContienePalabra(Texto, ArrayNegativas[ii].ToString(), Can.ListaCanales[c].id_producto.ToString(), (int)dr["id_noticia"], Can.ListaCanales[c].IS_ignore_case))
+                                            if (ArrayNegativas[ii].Trim() != "" && ContienePalabra(Texto, ArrayNegativas[ii], Can.ListaCanales[c].id_producto.ToString(), (int)dr["id_noticia"], Can.ListaCanales[c].IS_ignore_case))
                                             {
                                                 this.AddInfo("Noticia = " + (int)dr["id_noticia"] + " -- Contiene palabras negativas para el canal = " + Can.ListaCanales[c].id_producto.ToString());
                                                 Ignorar = true;
@@ -545,9 +538,9 @@ namespace ServicioCanalesInteligentes
                                         {
                                             DateTime FecNot = Convert.ToDateTime(dr["fecha_hora"]);
                                             this.AddInfo("CANAL EDITABLE " + Can.ListaCanales[c].id_producto + " --- START insert NOTICIA A EDITAR = " + (int)dr["id_noticia"] + " into noticias_editables");
-                                            string Query1 = "delete noticias_editables where id_noticia = " + (int)dr["id_noticia"] + " and id_producto = " + Can.ListaCanales[c].id_producto +  ""
+                                            string Query1 = "delete noticias_editables where id_noticia = " + (int)dr["id_noticia"] + " and id_producto = " + Can.ListaCanales[c].id_producto
                                             + " ; insert into noticias_editables (id_noticia,id_producto,asignada,fecha_hora) "
-                                            + " values (" + (int)dr["id_noticia"] + "," + Can.ListaCanales[c].id_producto + ",'S'" + ",'" + FecNot.ToString(@"yyyy-MM-dd HH:mm:ss") + "')";
+                                            + " values (" + (int)dr["id_noticia"] + "," + Can.ListaCanales[c].id_producto + ",'S','" + FecNot.ToString(@"yyyy-MM-dd HH:mm:ss") + "')";
 
                                             try
                                             {
@@ -557,14 +550,14 @@ namespace ServicioCanalesInteligentes
                                             }
                                             catch (Exception e)
                                             {
-                                                this.AddInfo("Error de inserción para " + Query1 + " MENSAJE = " + e.Message.ToString());
+                                                this.AddInfo("Error de inserción para " + Query1 + " MENSAJE = " + e.Message);
                                             }
                                         }
                                         else if (isEditable > 0 && estadoEditable=="E")
                                         {
                                             this.AddInfo("CANAL " + Can.ListaCanales[c].id_producto + " --- START insert NOTICIA EDITABLE AUTORIZADA = " + (int)dr["id_noticia"] + " into noticias_productos");
                                             Query = "insert into noticias_productos (id_producto,id_noticia,diferir,tipo_canal,id_taken) "
-                                            + " values (" + Can.ListaCanales[c].id_producto + ", " + (int)dr["id_noticia"] + ",'E','I'," + IdServer.ToString() + "" + ")";
+                                            + " values (" + Can.ListaCanales[c].id_producto + ", " + (int)dr["id_noticia"] + ",'E','I'," + IdServer.ToString() + ")";
                                             
                                             try
                                             {
@@ -574,14 +567,14 @@ namespace ServicioCanalesInteligentes
                                             }
                                             catch (Exception e)
                                             {
-                                                this.AddInfo("Error de inserción para " + Query + " MENSAJE = " + e.Message.ToString());
+                                                this.AddInfo("Error de inserción para " + Query + " MENSAJE = " + e.Message);
                                             }
                                         }
                                         else if (isEditable <= 0) // noticia sin editar
                                         {
                                             this.AddInfo("CANAL " + Can.ListaCanales[c].id_producto + " --- START insert NOTICIA SIN EDITAR = " + (int)dr["id_noticia"] + " into noticias_productos");
                                             Query = "insert into noticias_productos (id_producto,id_noticia,diferir,tipo_canal,id_taken) "
-                                            + " values (" + Can.ListaCanales[c].id_producto + ", " + (int)dr["id_noticia"] + ",'E','I'," + IdServer.ToString() + "" + ")";
+                                            + " values (" + Can.ListaCanales[c].id_producto + ", " + (int)dr["id_noticia"] + ",'E','I'," + IdServer.ToString() + ")";
                                             
                                             try
                                             {
@@ -591,7 +584,7 @@ namespace ServicioCanalesInteligentes
                                             }
                                             catch (Exception e)
                                             {
-                                                this.AddInfo("Error de inserción para " + Query + " MENSAJE = " + e.Message.ToString());
+                                                this.AddInfo("Error de inserción para " + Query + " MENSAJE = " + e.Message);
                                             }
                                         }
                                         else if (estadoEditable == "S")
@@ -620,16 +613,16 @@ namespace ServicioCanalesInteligentes
                                     }
                                     catch (Exception e)
                                     {
-                                        this.AddInfo("Error de inserción para " + Query + " MENSAJE = " + e.Message.ToString());
+                                        this.AddInfo("Error de inserción para " + Query + " MENSAJE = " + e.Message);
                                     }
                                 }
                                 strMatch_canales = "";
                                 strAnalisisPalabrasDebug = "";
 
-                                DateTime Xf3 = System.DateTime.Now;
-                                TiempoProcesamiento = Xf3 - Xi3;
-                                TiempoLastChange = Xf3 - dtNoticiaLastChange;
-                                this.AddInfo("NOTICIA " + (int)dr["id_noticia"] + " -- END   analizando noticia - Tiempo: " + Xf3.Subtract(Xi3).ToString());
+                                DateTime dtFinAnalisis = System.DateTime.Now;
+                                TiempoProcesamiento = dtFinAnalisis - dtInicioAnalisis;
+                                TiempoLastChange = dtFinAnalisis - dtNoticiaLastChange;
+                                this.AddInfo("NOTICIA " + (int)dr["id_noticia"] + " -- END   analizando noticia - Tiempo: " + dtFinAnalisis.Subtract(dtInicioAnalisis).ToString());
                                 
                                 this.AddInfo("NOTICIA " + (int)dr["id_noticia"] + " -- START delete from noticias_procesar");
                                 // The queue row is removed only for this instance's id_taken, so
@@ -650,12 +643,12 @@ namespace ServicioCanalesInteligentes
 
                     Errores++;
 
-                        if(Errores > 0)
-                        {
-                            NotifyException mn = new NotifyException();
-                            txtError = System.DateTime.Now.ToString() + " 4 Falla en CalbeMex. Shutdown del servicio en progreso. ";
-                            mn.ErrorMail(txtError, "CalbeMex", e);
-                        }
+                    if (Errores > 0)
+                    {
+                        NotifyException mn = new NotifyException();
+                        txtError = System.DateTime.Now.ToString() + " 4 Falla en CalbeMex. Shutdown del servicio en progreso. ";
+                        mn.ErrorMail(txtError, "CalbeMex", e);
+                    }
                 }
                 finally
                 {
@@ -683,19 +676,19 @@ namespace ServicioCanalesInteligentes
                 }
                 catch { }
 
-                    try
+                try
+                {
+                    if (Errores > 0)
                     {
-                        if (Errores > 0)
-                        {
-                            NotifyException mn = new NotifyException();
-                            txtError = System.DateTime.Now.ToString() + " 5 Falla en CalbeMex. Shutdown del servicio en progreso. ";
-                            mn.ErrorMail(txtError, "CalbeMex", e);
-                        }
+                        NotifyException mn = new NotifyException();
+                        txtError = System.DateTime.Now.ToString() + " 5 Falla en CalbeMex. Shutdown del servicio en progreso. ";
+                        mn.ErrorMail(txtError, "CalbeMex", e);
                     }
-                    catch (Exception e2)
-                    {
-                        this.AddInfo(" 6 Falla en CalbeMex. Shutdown del servicio en progreso." + e2.Message + e2.StackTrace);
-                    }
+                }
+                catch (Exception e2)
+                {
+                    this.AddInfo(" 6 Falla en CalbeMex. Shutdown del servicio en progreso." + e2.Message + e2.StackTrace);
+                }
             }
             finally
             {
@@ -758,46 +751,34 @@ namespace ServicioCanalesInteligentes
             string strNewString = null;
             byte[] bytes = null;
 
-  if(VDO3_Platform == "WIN2") {
-                    string String1;
-                    String1 = HttpUtility.HtmlDecode(s);
-                    bytes = System.Text.Encoding.GetEncoding(1251).GetBytes(String1);
-                    strNewString = System.Text.Encoding.ASCII.GetString(bytes);
-  
-             }
-
-                else if(VDO3_Platform == "WIN") {
-                    string String1;
-                    String1 = HttpUtility.HtmlDecode(s);
-                    bytes = System.Text.Encoding.GetEncoding(1252).GetBytes(String1);
-
-                    Encoding Originale = Encoding.GetEncoding(1252);
-                        Encoding Finale = Encoding.UTF8;
-                        byte[] Array = Encoding.Convert(Originale, Finale, bytes);
-                        string MyString = Encoding.UTF8.GetString(Array);
-
-                    strNewString = MyString;
-                }
-                else
-                {
-                    string String1;
-                    String1 = HttpUtility.HtmlDecode(s);
-                    bytes = Encoding.GetEncoding("UTF-8").GetBytes(String1);
-                    strNewString = Encoding.Default.GetString(bytes);
-                    }
-                strNewString = strNewString.Replace("Á", "a");
-                strNewString = strNewString.Replace("É", "e");
-                strNewString = strNewString.Replace("Í", "i");
-                strNewString = strNewString.Replace("Ó", "o");
-                strNewString = strNewString.Replace("Ú", "u");
-                strNewString = strNewString.Replace("Ü", "u");
-                strNewString = strNewString.Replace("ü", "u");
-                strNewString = strNewString.Replace("á", "a");
-                strNewString = strNewString.Replace("é", "e");
-                strNewString = strNewString.Replace("í", "i");
-                strNewString = strNewString.Replace("ó", "o");
-                strNewString = strNewString.Replace("ú", "u");
-                strNewString = System.Text.RegularExpressions.Regex.Replace(strNewString, @"\u00ad+", "");
+            if (VDO3_Platform == "WIN2")
+            {
+                bytes = Encoding.GetEncoding(1251).GetBytes(HttpUtility.HtmlDecode(s));
+                strNewString = Encoding.ASCII.GetString(bytes);
+            }
+            else if (VDO3_Platform == "WIN")
+            {
+                bytes = Encoding.GetEncoding(1252).GetBytes(HttpUtility.HtmlDecode(s));
+                strNewString = Encoding.UTF8.GetString(Encoding.Convert(Encoding.GetEncoding(1252), Encoding.UTF8, bytes));
+            }
+            else
+            {
+                bytes = Encoding.GetEncoding("UTF-8").GetBytes(HttpUtility.HtmlDecode(s));
+                strNewString = Encoding.Default.GetString(bytes);
+            }
+            strNewString = strNewString.Replace("Á", "a");
+            strNewString = strNewString.Replace("É", "e");
+            strNewString = strNewString.Replace("Í", "i");
+            strNewString = strNewString.Replace("Ó", "o");
+            strNewString = strNewString.Replace("Ú", "u");
+            strNewString = strNewString.Replace("Ü", "u");
+            strNewString = strNewString.Replace("ü", "u");
+            strNewString = strNewString.Replace("á", "a");
+            strNewString = strNewString.Replace("é", "e");
+            strNewString = strNewString.Replace("í", "i");
+            strNewString = strNewString.Replace("ó", "o");
+            strNewString = strNewString.Replace("ú", "u");
+            strNewString = System.Text.RegularExpressions.Regex.Replace(strNewString, @"\u00ad+", "");
 
             return strNewString;
         }
@@ -839,48 +820,50 @@ namespace ServicioCanalesInteligentes
             
             Regex Expresion = null;
             if (IgnoreCase)
-                Expresion = new Regex(@palabraAux, RegexOptions.IgnoreCase);
+                Expresion = new Regex(palabraAux, RegexOptions.IgnoreCase);
             else
-                Expresion = new Regex(@palabraAux);
+                Expresion = new Regex(palabraAux);
             
             bool Contiene = Expresion.IsMatch(Texto);
 
-                String Qrari = "";
+            String Query = "";
 
-                // Only matches are written to the debug table, so plb is always "1" here. The
-                // insert opens and closes the shared xConn around each call.
-                if((VDO3_Private_Insert_debug) && (Contiene))
+            // Only matches are written to the debug table, so Coincidencia is always "1" here.
+            // The insert opens and closes the shared xConn around each call.
+            if ((VDO3_Private_Insert_debug) && (Contiene))
+            {
+                String Coincidencia = "";
+                if (Contiene)
                 {
-                    String plb = "";
-                    if (Contiene) {
-                        plb = "1"; }
-                    else
-                        {
-                        plb = "0";
-                        }
-                    Qrari = "INSERT INTO debug_canales_inteligentes (id_noticia,id_taken,texto_noticia,Match_canales,Analisis_palabras,Coincidencia) Values (@id_noticia,@id_taken,@texto_noticia,@Match_canales,@Analisis_palabras,@Coincidencia)";
-                    
-                    xConn.Open();
-                    SqlCommand cmdR = new SqlCommand(Qrari, xConn);
-                    cmdR.CommandType = CommandType.Text;
-                    cmdR.Parameters.AddWithValue("@id_noticia", dbgIDNoticia);
-                    cmdR.Parameters.AddWithValue("@id_taken", IdServer);
-                    cmdR.Parameters.AddWithValue("@texto_noticia", (object)Texto ?? DBNull.Value);
-                    cmdR.Parameters.AddWithValue("@Match_canales", (object)idCanal ?? DBNull.Value);
-                    cmdR.Parameters.AddWithValue("@Analisis_palabras", (object)Palabra ?? DBNull.Value);
-                    cmdR.Parameters.AddWithValue("@Coincidencia", plb);
-                    try
-                    {
-                        cmdR.ExecuteNonQuery();
-                    }
-                    catch (Exception e)
-                    {
-                        this.AddInfo("Error de inserción para " + Qrari + " MENSAJE = " + e.Message.ToString());
-                    }
-
-                    cmdR.Dispose();
-                    xConn.Close();
+                    Coincidencia = "1";
                 }
+                else
+                {
+                    Coincidencia = "0";
+                }
+                Query = "INSERT INTO debug_canales_inteligentes (id_noticia,id_taken,texto_noticia,Match_canales,Analisis_palabras,Coincidencia) Values (@id_noticia,@id_taken,@texto_noticia,@Match_canales,@Analisis_palabras,@Coincidencia)";
+                
+                xConn.Open();
+                SqlCommand cmdR = new SqlCommand(Query, xConn);
+                cmdR.CommandType = CommandType.Text;
+                cmdR.Parameters.AddWithValue("@id_noticia", dbgIDNoticia);
+                cmdR.Parameters.AddWithValue("@id_taken", IdServer);
+                cmdR.Parameters.AddWithValue("@texto_noticia", (object)Texto ?? DBNull.Value);
+                cmdR.Parameters.AddWithValue("@Match_canales", (object)idCanal ?? DBNull.Value);
+                cmdR.Parameters.AddWithValue("@Analisis_palabras", (object)Palabra ?? DBNull.Value);
+                cmdR.Parameters.AddWithValue("@Coincidencia", Coincidencia);
+                try
+                {
+                    cmdR.ExecuteNonQuery();
+                }
+                catch (Exception e)
+                {
+                    this.AddInfo("Error de inserción para " + Query + " MENSAJE = " + e.Message);
+                }
+
+                cmdR.Dispose();
+                xConn.Close();
+            }
 
             return Contiene;
         }
