@@ -27,8 +27,8 @@ namespace ServicioCanalesInteligentes
     }
 
     /// <summary>
-    /// Loads the channels that ActualizarCanal works on: visible productos of type P or V. An
-    /// IdProducto of 0 loads every one of them.
+    /// Loads the rules of the channels for ActualizarNoticias: visible productos of type P or V,
+    /// the same that ActualizarCanal rebuilds. An IdProducto of 0 loads every one of them.
     /// </summary>
     public class Canales
     {
